@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SimuZen.Graphics;
-using SimuZen.SimulatorModes;
+using TellaDor.SimulatorModes;
 using UnityEngine;
 using Zenject;
 
@@ -38,12 +38,20 @@ namespace RouteCreator
 
         private int _accelSign = 1;
 
+        private Vector3 _characterSpeed, _characterAccel, _meshExtents;
+
         public Transform transform
         {
             get => _characterTransf;
             set => _characterTransf = value;
         }
         public GameObject gameObject => _characterTransf.gameObject;
+
+        // The spawned copy's name without the "(Clone)" suffix, as the constructor matches names.
+        private string prefabName => gameObject.name.EndsWith("(Clone)", StringComparison.Ordinal)
+            ? gameObject.name.Substring(0, gameObject.name.Length - 7)
+            : gameObject.name;
+
         public Vector3 eulerAngles
         {
             get => _characterTransf.eulerAngles;
@@ -179,7 +187,7 @@ namespace RouteCreator
                 //If the ped is a wheelchair -> instantiate physMaterial
 
 
-                if (this.gameObject.name == _settings.wheelChair.name)
+                if (prefabName == _settings.wheelChair.name)
                 {
                     var physMaterialDesc = gameObject.GetComponentsInChildren<MaterialDescriptor>();
 
@@ -482,7 +490,7 @@ namespace RouteCreator
             // The animator receives speed in km/h: 1 m/s becomes 3.6.
             animator.SetFloat("Speed", _characterSpeed.magnitude * 3.6f);
 
-            if (this.gameObject.name == _settings.wheelChair.name)
+            if (prefabName == _settings.wheelChair.name)
             {
                 // A wheelchair also scales playback by the same km/h value, so at 0 m/s its
                 // animation freezes.

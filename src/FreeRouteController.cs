@@ -34,6 +34,12 @@ namespace RouteCreator
         [Inject] //esta no optional
         private ISimulatorModes simMode;
 
+        [Inject]
+        private FreeRouteNode.Factory _nodeFactory;
+
+        private Vector3[] _floorPath;
+        private Vector3 floorPosition, _lookTarget, _initDir;
+
         private TMFreeRouteData _routeData;
 
         public TMFreeRouteData routeData
