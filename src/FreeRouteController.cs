@@ -631,11 +631,11 @@ namespace RouteCreator
 
                 Vector3 posToCompare2 = iTween.PointOnPath(_floorPath, pathPosition + timeValue);
                 Vector3 posToCompare3 = iTween.PointOnPath(_floorPath, pathPosition);
-                // Two samples that are nearly identical make this close to zero, which makes
-                // deltaPath very large or infinite.
+                // Two identical samples (a step below the percent's precision, as the few 1e-7 of
+                // speed that braking can leave) measure no speed: the step is then not scaled.
                 var estimatedSpeed3 = Vector3.Magnitude(posToCompare2 - posToCompare3) / Time.deltaTime;
 
-                deltaPath = speed / estimatedSpeed3;
+                deltaPath = estimatedSpeed3 > 0 ? speed / estimatedSpeed3 : 1;
                 _deltaPath = timeValue * deltaPath;
                 return;
             }
