@@ -43,6 +43,7 @@ public class PlayTests
         var before = route._character.transform.position;
         Drive.Frames(route, 1);
         Assert.Equal(5, route._character.speed.magnitude, 3);
+        Assert.Equal(5 * 0.02f, (route._character.transform.position - before).magnitude, 3);
         Assert.True(Vector3.Dot(route._character.transform.position - before, route._character.transform.forward) < 0);
     }
 
