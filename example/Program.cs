@@ -1,5 +1,7 @@
 // The host's part: the placeholder scene, the editor's clicks and the frame loop.
 using System;
+using System.IO;
+using System.Xml.Serialization;
 using RouteCreator;
 using TellaDor.SimulatorModes;
 using UnityEngine;
@@ -16,6 +18,19 @@ Console.WriteLine($"{route.routeData.name}: a {route.routeData.prefab} from {rou
 
 route.play();
 Run(route);
+
+// The route saved inside a scenario file's element, then loaded and played in the simulator.
+var serializer = new XmlSerializer(typeof(FreeRouteController));
+var xml = new StringWriter();
+serializer.Serialize(xml, route);
+Console.WriteLine($"saved {xml.ToString().Length} characters of XML: {xml.ToString().Substring(0, 120)}...");
+scene.mode.mode = Mode.Simulation;
+var loaded = (FreeRouteController) serializer.Deserialize(new StringReader(xml.ToString()));
+scene.container.Inject(loaded);
+loaded.InitCreatedFromSerializedFreeRoute();
+Console.WriteLine($"loaded {loaded.routeData.name} in the simulator: {loaded.routeData.nodes.nodeCount} nodes, a {loaded.routeData.prefab}");
+loaded.play();
+Run(loaded);
 
 static void Run(FreeRouteController route)
 {

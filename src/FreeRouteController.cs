@@ -437,6 +437,24 @@ namespace RouteCreator
             Initialize();
         }
 
+        /// <summary>
+        /// This method is used when the controller instance is read from a scenario file (ReadXml) and injected. It
+        /// rebuilds the saved route: its nodes, its character and its floor path from the stored floor points.
+        /// </summary>
+        public void InitCreatedFromSerializedFreeRoute()
+        {
+            _isRouteSetFromSerialized = true;
+            editionStatus = true;
+            Initialize();
+            foreach (var node in routeData.serializedNodes)
+            {
+                initializeFreeRouteNode(node.nodePos, node.id, routeData.id, node);
+            }
+
+            setEntity(routeData.prefab);
+            editionStatus = false;
+        }
+
         public void createFreeRouteNode(Vector3 pos)
         {
             if (!editionStatus)
