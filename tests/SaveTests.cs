@@ -54,7 +54,7 @@ public class SaveTests
     }
 
     [Fact]
-    public void InTheSimulatorTheGroundMaskIsTheRuntimeManagersAndTheCharacterIsASmartObject()
+    public void InTheSimulatorALoadedRouteKeepsItsFloorTakesTheRuntimeManagersMaskAndIsASmartObject()
     {
         var route = scene.DrawRoute(Drive.L);
         route.editionStatus = false;
@@ -64,6 +64,7 @@ public class SaveTests
         scene.runtimeManager.groundLayerMask = 1 << 9;
 
         var loaded = SaveAndLoad(route);
+        Assert.Equal(route.routeData.floorPoints, loaded.routeData.floorPoints);
         loaded._isRouteSetFromSerialized = false;
         loaded.setEntity("Ball");
         Assert.Equal(-3, loaded._character.transform.position.y, 3);
