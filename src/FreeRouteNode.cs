@@ -33,7 +33,6 @@ namespace RouteCreator
         }
 
         public Settings settings = new Settings();
-        public int routeId;
 
         // The node's icon on the editor's canvas and the sprite it shows.
         public Transform nodeUI;
@@ -87,7 +86,6 @@ namespace RouteCreator
                 node.transform.position = pos;
                 node.nodePos = pos;
                 node.id = nodeId;
-                node.routeId = routeId;
                 return node;
             }
         }

@@ -136,7 +136,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform) components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
 
         public bool activeInHierarchy =>
@@ -239,8 +238,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-
-        public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
 

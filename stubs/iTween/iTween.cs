@@ -2,6 +2,7 @@
 // through the path's points, each segment an equal share of the percent (clamped to 0..1), measured
 // over a fixed number of samples a segment.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -106,7 +107,7 @@ public static class iTween
     public static float[] PathPartialPercents(Transform[] path, Vector3[] floorPath) =>
         Percents(PathPartialLengths(path, floorPath));
 
-    private static float[] Partials(Vector3[] samples, System.Collections.Generic.IEnumerable<int> boundaries)
+    private static float[] Partials(Vector3[] samples, IEnumerable<int> boundaries)
     {
         var lengths = Lengths(samples);
         var at = boundaries.ToArray();
