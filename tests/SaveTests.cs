@@ -1,8 +1,8 @@
 using System.IO;
+using System.Xml.Serialization;
 using MojoSharp.SmartObjects;
 using RouteCreator;
 using TellaDor.SimulatorModes;
-using System.Xml.Serialization;
 using TrainingManager;
 using UnityEngine;
 using Xunit;

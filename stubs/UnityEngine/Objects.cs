@@ -91,7 +91,7 @@ namespace UnityEngine
 
                     return newDictionary;
                 default:
-                    if (!value.GetType().IsClass || !value.GetType().IsSerializable)
+                    if (!value.GetType().IsClass || !value.GetType().IsDefined(typeof(SerializableAttribute), false))
                     {
                         return value;
                     }
