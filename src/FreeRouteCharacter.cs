@@ -449,9 +449,11 @@ namespace RouteCreator
                 return;
             }
 
-            // The light object is switched before the shader value, so lights on a vehicle with no
-            // light pivot throw here.
-            lightsGO.SetActive(value);
+            // A vehicle with no light pivot has no light object; only its shader value is switched.
+            if (lightsGO.IsNotNull())
+            {
+                lightsGO.SetActive(value);
+            }
 
             if (value)
             {

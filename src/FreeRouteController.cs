@@ -156,11 +156,12 @@ namespace RouteCreator
                             rayLength, _groundLayerMask);
                     } while (!didRayHit & heightIncrement < rayLength & rayLength < 1000);
 
-                    // An early return here leaves floorPoints and _floorPath unchanged. It also
-                    // leaves any terrain colliders enabled above still switched on.
+                    // An early return here leaves floorPoints and _floorPath unchanged. The terrain
+                    // colliders enabled above are switched back off first.
                     if (!didRayHit)
                     {
                         Debug.LogError($"Raycast did not hit for point {point}");
+                        disabledTerrainColliders.ForEach(col => col.enabled = false);
                         return;
                     }
 
@@ -195,9 +196,9 @@ namespace RouteCreator
                         _character.gameObject.transform.GetComponentInChildren<MeshRenderer>();
                     // Vehicles are placed back from the first control point by about half their
                     // length plus one. Meshes shorter than 2.5 are treated as 2.5 long. For
-                    // example, a length of 4 gives charZ = 3 and an offset of 3/2 + 1 = 2.5.
+                    // example, a length of 4 gives an offset of 4/2 + 1 = 3.
                     var charZ = meshRenderer.bounds.size.z;
-                    charZ = charZ < 2.5f ? 2.5f : meshRenderer.bounds.size.z / 2 + 1;
+                    charZ = charZ < 2.5f ? 2.5f : charZ;
                     _character.transform.position = routeData.nodes.controlPath[0].position - forward * (charZ / 2 + 1);
                     break;
                 case AssetType.pedrestrian:
@@ -848,7 +849,7 @@ namespace RouteCreator
                 : _character.transform.forward * routeData.initialSpeed;
             if (routeData.nodes[0].backwards)
             {
-                _character.transform.LookAt(-_initDir);
+                _character.transform.LookAt(_character.transform.position - _initDir);
             }
 
             _character.distanceTraveled = 0;
@@ -875,11 +876,15 @@ namespace RouteCreator
 
         public void deleteNode(FreeRouteNode node)
         {
-            // When the first node is removed, the node with id 1 becomes first and is made active.
-            // If no node has id 1, Find returns null and the assignment throws.
+            // When the first node is removed, the node with id 1, if there is one, becomes first
+            // and is made active.
             if (node.isTheFirst())
             {
-                routeData.nodes.Find(nodeElement => nodeElement.id == 1).isPasiveNode = false;
+                var nextNode = routeData.nodes.Find(nodeElement => nodeElement.id == 1);
+                if (nextNode.IsNotNull())
+                {
+                    nextNode.isPasiveNode = false;
+                }
             }
 
             routeData.nodes.Remove(node);
@@ -1021,10 +1026,10 @@ namespace RouteCreator
             int prevNodeIndex = -1;
             int nextNodeIndex = -1;
 
-            // Indexes are built one-based and lowered by one at return. A click before the first
-            // node boundary maps to nodes 0 and 1. A click in segment i maps to i+1 and i+2. With
-            // no match, both results come out as -2.
-            if (nearestFloorPathPointPercent > 0 & nearestFloorPathPointPercent < nodePercents.ElementAt(0))
+            // Indexes are built one-based and lowered by one at return. A click from the start up to
+            // the first node boundary maps to nodes 0 and 1. A click in segment i, its end boundary
+            // included, maps to i+1 and i+2. With no match, both results come out as -2.
+            if (nearestFloorPathPointPercent >= 0 & nearestFloorPathPointPercent <= nodePercents.ElementAt(0))
             {
                 prevNodeIndex = 1;
                 nextNodeIndex = 2;
@@ -1034,7 +1039,7 @@ namespace RouteCreator
                 for (int i = 0; i < nodePercents.Count() - 1; i++)
                 {
                     if (nodePercents.ElementAt(i) < nearestFloorPathPointPercent &
-                        nearestFloorPathPointPercent < nodePercents.ElementAt(i + 1))
+                        nearestFloorPathPointPercent <= nodePercents.ElementAt(i + 1))
                     {
                         prevNodeIndex = i + 2;
                         nextNodeIndex = i + 3;

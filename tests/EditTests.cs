@@ -145,6 +145,12 @@ public class EditTests
         Assert.Equal(new[] { 0, 1, 2, 3 }, nodes.Select(node => node.id));
         Assert.False(nodes[0].isPasiveNode);
         Assert.Equal($"tmFreeRouteNode_0_fromRoute_{route.routeData.id}", nodes[0].name);
+
+        route.editionStatus = false;
+        route.editionStatus = true;
+        route.insertNodeInPoint(route.routeData.floorPoints[0]);
+        Assert.Equal(new[] { 0, 1, 2, 3, 4 }, nodes.Select(node => node.id));
+        Assert.Equal($"InsertedNode_1_fromRoute_{route.routeData.id}", nodes[1].name);
     }
 
     [Fact]
