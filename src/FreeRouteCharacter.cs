@@ -47,7 +47,8 @@ namespace RouteCreator
         }
         public GameObject gameObject => _characterTransf.gameObject;
 
-        // The spawned copy's name without the "(Clone)" suffix, as the constructor matches names.
+        // Runtime copies carry a "(Clone)" suffix of 7 characters; stripping it lets the name
+        // match the entries in the character options, e.g. "Car(Clone)" becomes "Car".
         private string prefabName => gameObject.name.EndsWith("(Clone)", StringComparison.Ordinal)
             ? gameObject.name.Substring(0, gameObject.name.Length - 7)
             : gameObject.name;
@@ -122,12 +123,7 @@ namespace RouteCreator
                 Debug.LogError("character type not found");
             }
 
-            var entityName = this.transform.gameObject.name;
-            // Runtime copies carry a "(Clone)" suffix of 7 characters; stripping it lets the name
-            // match the entries in the character options, e.g. "Car(Clone)" becomes "Car".
-            var correctedRuntimeEntityName = entityName.EndsWith("(Clone)", StringComparison.Ordinal)
-                ? entityName.Substring(0, entityName.Length - 7)
-                : entityName;
+            var correctedRuntimeEntityName = prefabName;
 
 
             // To understand this, see FreeRouteAttributesManager.readInfoJSON
@@ -332,10 +328,7 @@ namespace RouteCreator
 
         private VehicleFactory.TrafficVehicleInfo.Id vehicleCharacterId()
         {
-            var entityName = this.transform.gameObject.name;
-            var correctedRuntimeEntityName = entityName.EndsWith("(Clone)", StringComparison.Ordinal)
-                ? entityName.Substring(0, entityName.Length - 7)
-                : entityName;
+            var correctedRuntimeEntityName = prefabName;
 
             // When no option matches the name, FirstOrDefault returns a default pair whose Key is
             // null, and Enum.Parse then throws.
