@@ -123,11 +123,8 @@ namespace RouteCreator
                 Debug.LogError("character type not found");
             }
 
-            var correctedRuntimeEntityName = prefabName;
-
-
             // To understand this, see FreeRouteAttributesManager.readInfoJSON
-            type = _charOptions.FirstOrDefault(character => character.Value.Item1 == correctedRuntimeEntityName)
+            type = _charOptions.FirstOrDefault(character => character.Value.Item1 == prefabName)
                 .Value.Item2;
 
             _settings = settings;
@@ -297,15 +294,7 @@ namespace RouteCreator
 
         public void move(Vector3 floorPosition, bool isBackwards)
         {
-            var initPosition = transform.position;
-
-            var targetPosition = new Vector3(
-                floorPosition.x,
-                floorPosition.y,
-                floorPosition.z);
-
-
-            transform.position = targetPosition; //position applied to game object
+            transform.position = floorPosition; //position applied to game object
 
 
             switch (type)
@@ -328,11 +317,9 @@ namespace RouteCreator
 
         private VehicleFactory.TrafficVehicleInfo.Id vehicleCharacterId()
         {
-            var correctedRuntimeEntityName = prefabName;
-
             // When no option matches the name, FirstOrDefault returns a default pair whose Key is
             // null, and Enum.Parse then throws.
-            var characterId = _charOptions.FirstOrDefault(opt => opt.Value.Item1 == correctedRuntimeEntityName).Key;
+            var characterId = _charOptions.FirstOrDefault(opt => opt.Value.Item1 == prefabName).Key;
 
             return (VehicleFactory.TrafficVehicleInfo.Id) Enum.Parse(typeof(VehicleFactory.TrafficVehicleInfo.Id),
                 characterId);

@@ -306,7 +306,6 @@ namespace RouteCreator
         {
             if (_isRouteSetFromSerialized)
             {
-                _floorPath = new Vector3[routeData.floorPoints.Count()];
                 _floorPath = routeData.floorPoints.ToArray();
             }
             else //when is a new route creation
@@ -399,7 +398,7 @@ namespace RouteCreator
         }
 
         [Inject]
-        public FreeRouteController(UnityEngine.Vector3 initPos)
+        public FreeRouteController(Vector3 initPos)
         {
             _lookTarget = Vector3.zero;
         }
@@ -612,7 +611,7 @@ namespace RouteCreator
                 if (isBraking &&
                     iTween.nearlyEqualFloats(
                         Vector3.Dot(prevSpeed, _character.transform.forward) /
-                        (prevSpeed.magnitude * 1), -1, 0.01f))
+                        prevSpeed.magnitude, -1, 0.01f))
                 {
                     stop();
                     return;
