@@ -335,13 +335,13 @@ namespace RouteCreator
             // bicycles from reading wheel pivots.
             if (!isBicycle) //No wheels in this case.
             {
-                bool isVehicle = transform.GetComponent<JALTALORTrafficVehicleGraphicsDescriptor>().IsNotNull();
-                bool wheelsHaveSameDiameter = true;
+                bool hasGraphicsDescriptor = transform.GetComponent<JALTALORTrafficVehicleGraphicsDescriptor>().IsNotNull();
+                bool wheelsHaveSameRadius = true;
 
                 List<float> wheelRadius = new List<float>();
                 float avgRadius;
 
-                if (isVehicle)
+                if (hasGraphicsDescriptor)
                 {
                     List<VehicleTextureDescriptor.MyList> wheelTransforms =
                         transform.GetComponent<WheelsPivotDescriptor>().TransformPivots;
@@ -356,20 +356,19 @@ namespace RouteCreator
                     }
 
                     vehicleWheelTransforms = tempVehicleWheelTransforms.ToArray();
-                    // The lambda parameter is named diameter but holds a radius, taken as the y
-                    // extent of each wheel mesh's bounds.
-                    wheelRadius.ForEach((diameter) =>
+                    // Each radius is the y extent of its wheel mesh's bounds.
+                    wheelRadius.ForEach((radius) =>
                     {
-                        if (diameter != wheelRadius[0])
+                        if (radius != wheelRadius[0])
                         {
-                            wheelsHaveSameDiameter = false;
+                            wheelsHaveSameRadius = false;
                         }
                     });
                 }
 
                 // With radii 0.3, 0.3, 0.35 and 0.35 the average is 0.325; with no wheel pivots
                 // the list is empty and wheelRadius[0] throws.
-                avgRadius = wheelsHaveSameDiameter
+                avgRadius = wheelsHaveSameRadius
                     ? wheelRadius[0]
                     : wheelRadius.Sum((radius) => radius) / wheelRadius.Count();
 
@@ -389,7 +388,7 @@ namespace RouteCreator
         public void updateWheelsMovement(bool isBackwards)
         {
             //Rotate only the wheels at angular speed
-            var lookAt = Time.deltaTime * (_characterSpeed.magnitude / _wheelRadius) * Mathf.Rad2Deg;
+            var spinAngle = Time.deltaTime * (_characterSpeed.magnitude / _wheelRadius) * Mathf.Rad2Deg;
             // The change in heading since the last frame drives the front wheel steering below.
             var rotDelta = this.eulerAngles.y - lastYRot;
 
@@ -397,7 +396,7 @@ namespace RouteCreator
             {
                 int backwards = isBackwards ? -1 : 1;
                 vehicleWheelTransforms[i].GetChild(0).transform.localRotation *=
-                    Quaternion.Euler(lookAt * backwards, 0, 0);
+                    Quaternion.Euler(spinAngle * backwards, 0, 0);
 
                 //Rotate them Y if necessary
 
@@ -483,13 +482,13 @@ namespace RouteCreator
         private void updateBallRot()
         {
             //Rotate the ball at angular speed
-            var lookAt = Time.deltaTime*(_characterSpeed.magnitude / _ballRadius) * Mathf.Rad2Deg;
+            var spinAngle = Time.deltaTime*(_characterSpeed.magnitude / _ballRadius) * Mathf.Rad2Deg;
             
             var body = this.transform.GetChild(0);
             var center = body.GetComponent<MeshRenderer>().bounds.center;
             
             //Rotate around its right axis like a wheel 
-            body.RotateAround(center, body.right, lookAt);
+            body.RotateAround(center, body.right, spinAngle);
         }
 
         private void setBallRadius()

@@ -263,7 +263,7 @@ namespace RouteCreator
 
             // This is true whenever the sum is at most 1.001, including sums well below 1, because
             // the difference is not taken as an absolute value.
-            var result =
+            var percentsSumToOne =
                 new List<float>(_routePartialPercents).Sum() - 1 < 0.001f;
 
 
@@ -288,7 +288,7 @@ namespace RouteCreator
 
             var allChecks = new List<bool>()
             {
-                result,
+                percentsSumToOne,
                 segmentSumsValuesAreEqual,
                 whenApplyingPercentsToOriginalPathLengthIsEquals,
                 passThrowNodesStraightPlittedPathLengthIsEquals,
@@ -645,16 +645,16 @@ namespace RouteCreator
                 var speed = pathLength * percentPerSecond;
                 var timeValue = percentPerSecond * Time.deltaTime;
 
-                float deltaPath = 0;
+                float speedRatio = 0;
 
-                Vector3 posToCompare2 = iTween.PointOnPath(_floorPath, pathPosition + timeValue);
-                Vector3 posToCompare3 = iTween.PointOnPath(_floorPath, pathPosition);
+                Vector3 nextPosition = iTween.PointOnPath(_floorPath, pathPosition + timeValue);
+                Vector3 currentPosition = iTween.PointOnPath(_floorPath, pathPosition);
                 // Two identical samples (a step below the percent's precision, as the few 1e-7 of
                 // speed that braking can leave) measure no speed: the step is then not scaled.
-                var estimatedSpeed3 = Vector3.Magnitude(posToCompare2 - posToCompare3) / Time.deltaTime;
+                var estimatedSpeed = Vector3.Magnitude(nextPosition - currentPosition) / Time.deltaTime;
 
-                deltaPath = estimatedSpeed3 > 0 ? speed / estimatedSpeed3 : 1;
-                _deltaPath = timeValue * deltaPath;
+                speedRatio = estimatedSpeed > 0 ? speed / estimatedSpeed : 1;
+                _deltaPath = timeValue * speedRatio;
                 return;
             }
 
@@ -780,8 +780,8 @@ namespace RouteCreator
         {
             reader.ReadStartElement();
 
-            var roadBuilderRootAttribute = new XmlRootAttribute("FreeRouteData");
-            var xmlSerializer = new XmlSerializer(typeof(TMFreeRouteData), roadBuilderRootAttribute);
+            var rootAttribute = new XmlRootAttribute("FreeRouteData");
+            var xmlSerializer = new XmlSerializer(typeof(TMFreeRouteData), rootAttribute);
             routeData = (TMFreeRouteData) xmlSerializer.Deserialize(reader);
 
             reader.ReadEndElement();
@@ -789,10 +789,10 @@ namespace RouteCreator
 
         public void WriteXml(XmlWriter writer)
         {
-            var roadBuilderRootAttribute = new XmlRootAttribute("FreeRouteData");
+            var rootAttribute = new XmlRootAttribute("FreeRouteData");
             var xmlSerializer =
                 new XmlSerializer(typeof(TMFreeRouteData),
-                    roadBuilderRootAttribute);
+                    rootAttribute);
             xmlSerializer.Serialize(writer, routeData);
         }
 
@@ -905,12 +905,11 @@ namespace RouteCreator
                 setCharacterInitRotation();
             }
 
-            // The variable holds true when the component is absent. The component is then added,
-            // only in simulation mode.
-            var hasMojoController = ObjectUtil.IsNull(_character.gameObject.GetComponent<MojoSharp.SmartObjects.SmartFreeRoute>());
+            // A character without the component gets it, only in simulation mode.
+            var lacksSmartFreeRoute = ObjectUtil.IsNull(_character.gameObject.GetComponent<MojoSharp.SmartObjects.SmartFreeRoute>());
             bool isSimulationMode = simMode.IsSimulationMode();
 
-            if (hasMojoController && isSimulationMode)
+            if (lacksSmartFreeRoute && isSimulationMode)
             {
                 _character.gameObject.AddComponent<MojoSharp.SmartObjects.SmartFreeRoute>();
             }
